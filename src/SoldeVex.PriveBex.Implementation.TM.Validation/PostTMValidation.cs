@@ -157,7 +157,7 @@ namespace SoldeVex.PriveBex.Implementation.TM.Validation
 
                         List<WhereClause> where = new List<WhereClause>();
                         where.Add(new WhereClause { FieldName = "StartDate", Operator = WhereClauseOperator.GreaterThanOrEqual, TargetValue = startDate });
-                        where.Add(new WhereClause { FieldName = "EndDate", Operator = WhereClauseOperator.LessOrEqual, TargetValue = endDate });
+                        where.Add(new WhereClause { FieldName = "EndDate", Operator = WhereClauseOperator.LessThanOrEqual, TargetValue = endDate });
                         where.Add(new WhereClause { FieldName = "AbsenceType", Operator = WhereClauseOperator.Equal, TargetValue = absenceType });
 
                         Dictionary<string, dynamic> typeDetail = db.GetData("PHRTMABSTYP", where).FirstOrDefault();

@@ -1,0 +1,8 @@
+namespace SoldeVex.PriveBex.Common
+{
+    public enum DatabaseType
+    {
+        SQLServer,
+        PostgreSQL
+    }
+}

@@ -1,0 +1,31 @@
+using System;
+using System.Globalization;
+
+namespace SoldeVex.PriveBex.Core.Util
+{
+    /// <summary>The platform's date strings: yyyyMMdd (DB8) and yyyyMMddHHmmss (DB14).</summary>
+    public class DateConverter
+    {
+        public static readonly DateConverter Instance = new DateConverter();
+
+        public string DatetimeToDateStrDB8(DateTime date)
+        {
+            return date.ToString("yyyyMMdd", CultureInfo.InvariantCulture);
+        }
+
+        public DateTime DateStrDB8ToDatetime(string date)
+        {
+            return DateTime.ParseExact(date, "yyyyMMdd", CultureInfo.InvariantCulture);
+        }
+
+        public string DatetimeToDateStrDB14(DateTime date)
+        {
+            return date.ToString("yyyyMMddHHmmss", CultureInfo.InvariantCulture);
+        }
+
+        public DateTime DateStrDB14ToDatetime(string date)
+        {
+            return DateTime.ParseExact(date, "yyyyMMddHHmmss", CultureInfo.InvariantCulture);
+        }
+    }
+}
