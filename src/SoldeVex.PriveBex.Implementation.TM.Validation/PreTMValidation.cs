@@ -287,7 +287,7 @@ namespace SoldeVex.PriveBex.Implementation.TM.Validation
                                     onWhere.Clear();
                                     onWhere.Add(new WhereClause { FieldName = "EmployeeID", Operator = WhereClauseOperator.Equal, TargetValue = keyEmployeeId });
                                     onWhere.Add(new WhereClause { FieldName = "StartDate", Operator = WhereClauseOperator.GreaterThanOrEqual, TargetValue = keyDateStart });
-                                    onWhere.Add(new WhereClause { FieldName = "EndDate", Operator = WhereClauseOperator.LessThanOrEqual, TargetValue = keyDateStart });
+                                    onWhere.Add(new WhereClause { FieldName = "EndDate", Operator = WhereClauseOperator.LessThanOrEqual, TargetValue = keyDateEnd });
                                     IEnumerable<Dictionary<string, object>> _TMWSC04 = db.GetData("PHRPA0125", onWhere);
 
 
@@ -481,7 +481,7 @@ namespace SoldeVex.PriveBex.Implementation.TM.Validation
 
                                                     onWhere.Clear();
                                                     onWhere.Add(new WhereClause { FieldName = "EmployeeID", Operator = WhereClauseOperator.Equal, TargetValue = keyEmployeeId });
-                                                    onWhere.Add(new WhereClause { FieldName = "AbsenceType", Operator = WhereClauseOperator.Equal, TargetValue = keyAbsenceType });
+                                                    onWhere.Add(new WhereClause { FieldName = "AbsenceQuotaType", Operator = WhereClauseOperator.Equal, TargetValue = lw_AbsenceQuotaType });
                                                     onWhere.Add(new WhereClause { FieldName = "StartDeduction", Operator = WhereClauseOperator.LessThanOrEqual, TargetValue = keyDateStart });
                                                     onWhere.Add(new WhereClause { FieldName = "EndDeduction", Operator = WhereClauseOperator.GreaterThanOrEqual, TargetValue = keyDateStart });
                                                     Dictionary<string, object> NextRecord = db.GetData("PHRPA0017", onWhere).OrderBy(a => a["StartDate"].ToString()).FirstOrDefault();
