@@ -15,6 +15,8 @@ namespace SoldeVex.PriveBex.Tests
     /// </summary>
     public class TMValidationTests
     {
+        private const string Quota2026 = "('E1', '10', '20260101', '20261231', '20260101', '20271231', '12', '12')";
+
         public TMValidationTests()
         {
             Sql("TRUNCATE PCMEPMDCON, PHRTMTIMECOL, PHRTMDAYTYP, PHRTMWSCAL, PHRTMABSTYP, PHRPA0017, PHRPA0018, PHRPA0019, PHRPA0025, PHRPA0125;"
@@ -29,14 +31,145 @@ namespace SoldeVex.PriveBex.Tests
         public void SubmittedWorkSchedule_LeavesOneDailyRowADay_CuttingBackLongerRows()
         {
             Sql("INSERT INTO PHRPA0125 (EmployeeID, StartDate, EndDate, DayType) VALUES ('E1', '20261201', '20261231', 'OLD')");
-            string[] submit = { "PostTMValidation.PostActionMasterDataWorkScheduleType", "PHRPA0025", "Submit", "EmployeeID=E1", "StartDate=20261207", "EndDate=20261213", "WorkScheduleType=NORM" };
+            string submit = "PostTMValidation.PostActionMasterDataWorkScheduleType PHRPA0025 Submit EmployeeID=E1 StartDate=20261207 EndDate=20261213 WorkScheduleType=NORM";
 
-            Program.Call(submit);
-            Program.Call(submit);
+            Call(submit);
+            Call(submit);
 
             Assert.Equal(new[] { "20261201-20261206 OLD", "20261207-20261207 WD", "20261208-20261208 WD", "20261209-20261209 WD", "20261210-20261210 WD",
                 "20261211-20261211 WD", "20261212-20261212 OFF", "20261213-20261213 OFF", "20261214-20261231 OLD" },
                 Rows("SELECT StartDate || '-' || EndDate || ' ' || DayType AS r FROM PHRPA0125 ORDER BY StartDate").Select(a => a["r"].ToString()));
+        }
+
+        [Fact]
+        public void CheckValidationTM_HoldsOvertimeToTheTimeLimit_OnlyForTMTables()
+        {
+            Sql("INSERT INTO PCMEPMDCON VALUES ('PHRPA0016', 'TM');"
+                + "INSERT INTO PHRTMTIMECOL VALUES ('PHRPA0016', 'PHRPA0019', '1');"
+                + "INSERT INTO PHRPA0019 VALUES ('E1', '20261215', '20261215', '0700', '2000');"
+                + "INSERT INTO PHRPA0125 (EmployeeID, StartDate, EndDate, DayType) VALUES ('E1', '20261215', '20261215', 'WD')");
+            string overtime = "PreTMValidation.CheckValidationTM PHRPA0016 New EmployeeID=E1 StartDate=20261215 EndDate=20261215 StartTime=1700 OvertimeType=A EndTime=";
+
+            Assert.Equal("Success", Id(Call(overtime + "1900")));
+            Assert.Equal("TM0009", Id(Call(overtime + "2100")));
+
+            Sql("DELETE FROM PCMEPMDCON");
+            Assert.Equal("Success", Id(Call(overtime + "2100")));
+        }
+
+        [Fact]
+        public void CheckValidationTM_RefusesAbsenceOnARecordedFullDayAbsenceOrATimeLimit()
+        {
+            Sql("INSERT INTO PCMEPMDCON VALUES ('PHRPA0018', 'TM');"
+                + "INSERT INTO PHRTMTIMECOL VALUES ('PHRPA0018', 'PHRPA0019', '1'), ('PHRPA0018', 'PHRPA0018', '1');"
+                + "INSERT INTO PHRPA0019 VALUES ('E1', '20261215', '20261215', '0700', '2000');"
+                + "INSERT INTO PHRPA0018 VALUES ('E1', '20261211', '20261211', '0100', 'F', '1')");
+            string absence = "PreTMValidation.CheckValidationTM PHRPA0018 New EmployeeID=E1 AbsenceType=0100 ";
+
+            SolreraMessage response = Call(absence + "StartDate=20261210 EndDate=20261211 DurationType=F");
+            Assert.Equal("TM0010", Id(response));
+            Assert.Contains("on 11 December 2026", response.text);
+            Assert.Equal("TM0009", Id(Call(absence + "StartDate=20261215 EndDate=20261215 DurationType=F")));
+            Assert.Equal("Success", Id(Call(absence + "StartDate=20261215 EndDate=20261215 DurationType=H")));
+        }
+
+        [Fact]
+        public void ValidateAbsenceQuota_DeductsWorkDaysAndGivesThemBack()
+        {
+            Quota(Quota2026);
+            string absence = "EmployeeID=E1 StartDate=20261211 EndDate=20261214 AbsenceType=0100 DurationType=F TotalAbsenceTaken=";
+
+            Assert.Equal("Success", Id(Call("PreTMValidation.ValidateAbsenceQuota PHRPA0018 New " + absence)));
+            Assert.Equal(new[] { "10" }, Remain());
+            Assert.Equal("Success", Id(Call("PreTMValidation.ValidateAbsenceQuota PHRPA0018 Delete " + absence)));
+            Assert.Equal(new[] { "12" }, Remain());
+
+            // The employee's daily rows, where there are any, say which days are worked: here the Saturday too.
+            Sql("INSERT INTO PHRPA0125 (EmployeeID, StartDate, EndDate, DayType) VALUES ('E1', '20261211', '20261211', 'WD'),"
+                + " ('E1', '20261212', '20261212', 'WD'), ('E1', '20261213', '20261213', 'OFF'), ('E1', '20261214', '20261214', 'WD')");
+            Call("PreTMValidation.ValidateAbsenceQuota PHRPA0018 New " + absence);
+            Assert.Equal(new[] { "9" }, Remain());
+        }
+
+        [Fact]
+        public void ValidateAbsenceQuota_RollsIntoTheNextPeriodOrRefuses()
+        {
+            Quota("('E1', '10', '20250101', '20251231', '20250101', '20261231', '12', '1'), " + Quota2026);
+            string absence = "EmployeeID=E1 StartDate=20261214 EndDate=20261216 AbsenceType=0100 DurationType=F TotalAbsenceTaken=";
+
+            Assert.Equal("Success", Id(Call("PreTMValidation.ValidateAbsenceQuota PHRPA0018 New " + absence)));
+            Assert.Equal(new[] { "0", "10" }, Remain());
+            Assert.Equal("Success", Id(Call("PreTMValidation.ValidateAbsenceQuota PHRPA0018 Delete " + absence)));
+            Assert.Equal(new[] { "1", "12" }, Remain());
+
+            Sql("UPDATE PHRPA0017 SET RemainQuota = '1'");
+            Assert.Equal("TM0008", Id(Call("PreTMValidation.ValidateAbsenceQuota PHRPA0018 New " + absence)));
+            Assert.Equal(new[] { "1", "1" }, Remain());
+        }
+
+        [Fact]
+        public void ValidateAbsenceQuota_RefusesOverTheLeaveQuotaOrWithoutWorkSchedule()
+        {
+            Call("PostTMValidation.PostActionMasterDataWorkScheduleType PHRPA0025 Submit EmployeeID=E1 StartDate=20261214 EndDate=20261216 WorkScheduleType=NORM");
+            string absence = "PreTMValidation.ValidateAbsenceQuota PHRPA0018 New AbsenceType=0200 DurationType=F TotalAbsenceTaken= StartDate=20261214 ";
+
+            Assert.Equal("TM0004", Id(Call(absence + "EmployeeID=E1 EndDate=20261216")));
+            Assert.Equal("Success", Id(Call(absence + "EmployeeID=E1 EndDate=20261215")));
+            Assert.Equal("TM0001", Id(Call(absence + "EmployeeID=E2 EndDate=20261215")));
+        }
+
+        [Fact]
+        public void CekAbsenceQuota_TakesOneAWorkDayAndGivesItBack()
+        {
+            Quota(Quota2026);
+            string absence = "EmployeeID=E1 StartDate=20261211 EndDate=20261214 AbsenceType=0100 DurationType=F TotalAbsenceTaken=";
+
+            Assert.Equal("Success", Id(Call("PreTMValidation.CekAbsenceQuota PHRPA0018 New " + absence)));
+            Assert.Equal(new[] { "10" }, Remain());
+            Assert.Equal("Success", Id(Call("PreTMValidation.CekAbsenceQuota PHRPA0018 Delete " + absence)));
+            Assert.Equal(new[] { "12" }, Remain());
+            Assert.Equal("Success", Id(Call("PreTMValidation.CekAbsenceQuota PHRPA0018 New EmployeeID=E1 StartDate=20261214 EndDate=20261214 AbsenceType=0100 DurationType=H TotalAbsenceTaken=")));
+            Assert.Equal(new[] { "11.5" }, Remain());
+        }
+
+        [Fact]
+        public void CekAbsenceQuota_RefusesEditAndDaysWithoutQuota()
+        {
+            string absence = "PHRPA0018 StartDate=20261211 EndDate=20261214 AbsenceType=0100 DurationType=F TotalAbsenceTaken= EmployeeID=E1";
+
+            Assert.Equal("GNOEDIT", Id(Call("PreTMValidation.CekAbsenceQuota " + absence.Replace("PHRPA0018", "PHRPA0018 Edit"))));
+            Assert.Equal("TM0006", Id(Call("PreTMValidation.CekAbsenceQuota " + absence.Replace("PHRPA0018", "PHRPA0018 New"))));
+        }
+
+        [Fact]
+        public void ValidatePHRPA0025_NeedsWorkScheduleAndCalendar()
+        {
+            Sql("INSERT INTO PHRPA0025 VALUES ('E4', '20261207', '20261220', 'NONE')");
+            string period = "PreTMValidation.ValidatePHRPA0025 PHRPA0018 New StartDate=20261214 EndDate=20261218 EmployeeID=";
+
+            Assert.Equal("Success", Id(Call(period + "E1")));
+            Assert.Equal("TM0001", Id(Call(period + "E2")));
+            Assert.Equal("TM0007", Id(Call(period + "E4")));
+        }
+
+        private static SolreraMessage Call(string args)
+        {
+            return Program.Call(args.Split(' '));
+        }
+
+        private static string Id(SolreraMessage response)
+        {
+            return response == null || response.type == MessageType.Success ? "Success" : response.id;
+        }
+
+        private static IEnumerable<string> Remain()
+        {
+            return Rows("SELECT RemainQuota FROM PHRPA0017 ORDER BY StartDate").Select(a => a["RemainQuota"].ToString());
+        }
+
+        private static void Quota(string rows)
+        {
+            Sql("INSERT INTO PHRPA0017 (EmployeeID, AbsenceQuotaType, StartDate, EndDate, StartDeduction, EndDeduction, OriginalQuota, RemainQuota) VALUES " + rows);
         }
 
         private static void Sql(string sql)
