@@ -5,12 +5,12 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 
-if ! command -v pg_ctlcluster >/dev/null || [ -z "$(ls /usr/lib/postgresql 2>/dev/null)" ]; then
+if ! ls /usr/lib/postgresql/*/bin/postgres >/dev/null 2>&1; then
     apt-get update -q
     DEBIAN_FRONTEND=noninteractive apt-get install -y -q postgresql
 fi
 if [ -z "$(pg_lsclusters -h)" ]; then
-    pg_createcluster "$(ls /usr/lib/postgresql | sort -n | tail -1)" main
+    pg_createcluster "$(ls /usr/lib/postgresql/*/bin/postgres | sort -V | tail -1 | cut -d/ -f5)" main
 fi
 pg_lsclusters -h | while read -r version cluster port status rest; do
     [ "$status" = online ] || pg_ctlcluster "$version" "$cluster" start
