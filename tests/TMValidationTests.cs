@@ -34,7 +34,8 @@ namespace SoldeVex.PriveBex.Tests
             string submit = "PostTMValidation.PostActionMasterDataWorkScheduleType PHRPA0025 Submit EmployeeID=E1 StartDate=20261207 EndDate=20261213 WorkScheduleType=NORM";
 
             Call(submit);
-            Call(submit);
+            Assert.Equal("Success", Id(Call(submit)));
+            Assert.Equal(MessageType.Error, Call(submit.Replace(" WorkScheduleType=NORM", "")).type);
 
             Assert.Equal(new[] { "20261201-20261206 OLD", "20261207-20261207 WD", "20261208-20261208 WD", "20261209-20261209 WD", "20261210-20261210 WD",
                 "20261211-20261211 WD", "20261212-20261212 OFF", "20261213-20261213 OFF", "20261214-20261231 OLD" },

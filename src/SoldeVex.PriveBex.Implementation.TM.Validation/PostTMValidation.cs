@@ -114,8 +114,10 @@ namespace SoldeVex.PriveBex.Implementation.TM.Validation
                     }
                     catch (Exception e)
                     {
+                        custommessage.type = MessageType.Error;
                         custommessage.text = e.Message;
                     }
+                    if (custommessage.type == MessageType.Error) { parameters["response"] = custommessage; }
                 }
             }
         }
