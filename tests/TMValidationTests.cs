@@ -54,6 +54,10 @@ namespace SoldeVex.PriveBex.Tests
             Assert.Equal("Success", Id(Call(overtime + "1900")));
             Assert.Equal("TM0009", Id(Call(overtime + "2100")));
 
+            // A day off has no work hours to keep clear of: only the time limit holds.
+            Sql("INSERT INTO PHRPA0019 VALUES ('E1', '20261219', '20261219', '0700', '2000')");
+            Assert.Equal("Success", Id(Call(overtime.Replace("20261215", "20261219") + "1900")));
+
             Sql("DELETE FROM PCMEPMDCON");
             Assert.Equal("Success", Id(Call(overtime + "2100")));
         }
@@ -106,6 +110,13 @@ namespace SoldeVex.PriveBex.Tests
             Sql("UPDATE PHRPA0017 SET RemainQuota = '1'");
             Assert.Equal("TM0008", Id(Call("PreTMValidation.ValidateAbsenceQuota PHRPA0018 New " + absence)));
             Assert.Equal(new[] { "1", "1" }, Remain());
+
+            // With one period alone, there is no next period to take the shortage from or give the overflow back to.
+            Sql("DELETE FROM PHRPA0017 WHERE StartDate = '20250101'; UPDATE PHRPA0017 SET RemainQuota = '2'");
+            Assert.Equal("TM0008", Id(Call("PreTMValidation.ValidateAbsenceQuota PHRPA0018 New " + absence)));
+            Sql("UPDATE PHRPA0017 SET RemainQuota = '11'");
+            Assert.Equal("TM0008", Id(Call("PreTMValidation.ValidateAbsenceQuota PHRPA0018 Delete " + absence)));
+            Assert.Equal(new[] { "11" }, Remain());
         }
 
         [Fact]
@@ -131,15 +142,25 @@ namespace SoldeVex.PriveBex.Tests
             Assert.Equal(new[] { "12" }, Remain());
             Assert.Equal("Success", Id(Call("PreTMValidation.CekAbsenceQuota PHRPA0018 New EmployeeID=E1 StartDate=20261214 EndDate=20261214 AbsenceType=0100 DurationType=H TotalAbsenceTaken=")));
             Assert.Equal(new[] { "11.5" }, Remain());
+
+            Sql("UPDATE PHRPA0017 SET OriginalQuota = '20', RemainQuota = '18'");
+            Call("PreTMValidation.CekAbsenceQuota PHRPA0018 Delete " + absence);
+            Assert.Equal(new[] { "20" }, Remain());
         }
 
         [Fact]
-        public void CekAbsenceQuota_RefusesEditAndDaysWithoutQuota()
+        public void CekAbsenceQuota_RefusesEditAndDaysWithoutQuota_TakesUsedUpDaysFromALaterQuota()
         {
             string absence = "PHRPA0018 StartDate=20261211 EndDate=20261214 AbsenceType=0100 DurationType=F TotalAbsenceTaken= EmployeeID=E1";
 
             Assert.Equal("GNOEDIT", Id(Call("PreTMValidation.CekAbsenceQuota " + absence.Replace("PHRPA0018", "PHRPA0018 Edit"))));
             Assert.Equal("TM0006", Id(Call("PreTMValidation.CekAbsenceQuota " + absence.Replace("PHRPA0018", "PHRPA0018 New"))));
+
+            // 2025's quota is used up; 2026's covers both days, though 2027's, deductible from 20261218, does not cover the first.
+            Quota("('E1', '10', '20250101', '20251231', '20250101', '20261231', '12', '0'), " + Quota2026
+                + ", ('E1', '10', '20270101', '20271231', '20261218', '20281231', '12', '12')");
+            Assert.Equal("Success", Id(Call("PreTMValidation.CekAbsenceQuota PHRPA0018 New EmployeeID=E1 StartDate=20261217 EndDate=20261218 AbsenceType=0100 DurationType=F TotalAbsenceTaken=")));
+            Assert.Equal(new[] { "0", "10", "12" }, Remain());
         }
 
         [Fact]

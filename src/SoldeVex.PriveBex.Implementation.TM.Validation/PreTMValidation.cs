@@ -384,7 +384,7 @@ namespace SoldeVex.PriveBex.Implementation.TM.Validation
                                                         onWhere.Add(new WhereClause { FieldName = "AbsenceQuotaType", Operator = WhereClauseOperator.Equal, TargetValue = lw_AbsenceQuotaType });
                                                         onWhere.Add(new WhereClause { FieldName = "StartDeduction", Operator = WhereClauseOperator.LessThanOrEqual, TargetValue = keyDateStart });
                                                         onWhere.Add(new WhereClause { FieldName = "EndDeduction", Operator = WhereClauseOperator.GreaterThanOrEqual, TargetValue = keyDateStart });
-                                                        Dictionary<string, object> LastRecord = db.GetData("PHRPA0017", onWhere).OrderByDescending(a => a["StartDate"].ToString()).FirstOrDefault();
+                                                        Dictionary<string, object> LastRecord = db.GetData("PHRPA0017", onWhere).Where(a => a["StartDate"].ToString() != FirstRecord["StartDate"].ToString()).OrderByDescending(a => a["StartDate"].ToString()).FirstOrDefault();
 
                                                         if (LastRecord == null)
                                                         {
@@ -484,7 +484,7 @@ namespace SoldeVex.PriveBex.Implementation.TM.Validation
                                                     onWhere.Add(new WhereClause { FieldName = "AbsenceQuotaType", Operator = WhereClauseOperator.Equal, TargetValue = lw_AbsenceQuotaType });
                                                     onWhere.Add(new WhereClause { FieldName = "StartDeduction", Operator = WhereClauseOperator.LessThanOrEqual, TargetValue = keyDateStart });
                                                     onWhere.Add(new WhereClause { FieldName = "EndDeduction", Operator = WhereClauseOperator.GreaterThanOrEqual, TargetValue = keyDateStart });
-                                                    Dictionary<string, object> NextRecord = db.GetData("PHRPA0017", onWhere).OrderBy(a => a["StartDate"].ToString()).FirstOrDefault();
+                                                    Dictionary<string, object> NextRecord = db.GetData("PHRPA0017", onWhere).Where(a => a["StartDate"].ToString() != FirstRecord["StartDate"].ToString()).OrderBy(a => a["StartDate"].ToString()).FirstOrDefault();
 
                                                     if (NextRecord == null || NextRecord.Count() == 0)
                                                     {
@@ -728,8 +728,8 @@ namespace SoldeVex.PriveBex.Implementation.TM.Validation
                 string WorkEnd = PHRPA0016Data["EndTime"].ToString();
                 string Key_Time_Start = dataEntity["StartTime"].ToString();
                 string Key_Time_End = dataEntity["EndTime"].ToString();
-                string Key_Time_Start2 = dayTYpe["StartTime"].ToString();
-                string Key_Time_End2 = dayTYpe["EndTime"].ToString();
+                string Key_Time_Start2 = dayTYpe != null ? dayTYpe["StartTime"].ToString() : Key_Time_End;
+                string Key_Time_End2 = dayTYpe != null ? dayTYpe["EndTime"].ToString() : Key_Time_Start;
                 string OvertimeType = dataEntity["OvertimeType"].ToString();
                 if (OvertimeType == "B")
                 {
@@ -1146,6 +1146,7 @@ namespace SoldeVex.PriveBex.Implementation.TM.Validation
                                                                     if (iTDeduction <= iDate && iFDeduction >= iDate)
                                                                     {
                                                                         IsOriginalQuotaExpired = true;
+                                                                        break;
                                                                     }
                                                                     else
                                                                     {
@@ -1225,10 +1226,11 @@ namespace SoldeVex.PriveBex.Implementation.TM.Validation
                                 if (action == ActionSave.Delete)
                                 {
                                     decimal calc = counter + dateRemainO;
-                                    if (calc > 12)
+                                    decimal originalQuota = decimal.Parse(chngQuota["OriginalQuota"].ToString());
+                                    if (calc > originalQuota)
                                     {
-                                        counter = calc - 12;
-                                        calc = 12;
+                                        counter = calc - originalQuota;
+                                        calc = originalQuota;
                                     }
                                     else
                                     {
