@@ -75,9 +75,9 @@ namespace SoldeVex.PriveBex.Implementation.TM.Validation
                                 upAttendances["DayType"] = data["DayType"].ToString();
                                 upAttendances["PublicHoliday"] = data["PublicHoliday"].ToString();
                                 upAttendances["CreateBy"] = User.UserName;
-                                upAttendances["CreateDate"] = SoldeVex.PriveBex.Core.Util.DateConverter.Instance.DatetimeToDateStrDB14(DateTime.Now);
+                                upAttendances["CreateDate"] = DateConverter.Instance.DatetimeToDateStrDB14(DateTime.Now);
                                 upAttendances["ChangeBy"] = User.UserName;
-                                upAttendances["ChangeDate"] = SoldeVex.PriveBex.Core.Util.DateConverter.Instance.DatetimeToDateStrDB14(DateTime.Now);
+                                upAttendances["ChangeDate"] = DateConverter.Instance.DatetimeToDateStrDB14(DateTime.Now);
 
                                 List<Dictionary<string, dynamic>> saveData = new List<Dictionary<string, dynamic>>();
                                 saveData.Add(upAttendances);
@@ -89,7 +89,7 @@ namespace SoldeVex.PriveBex.Implementation.TM.Validation
                                     List<TableKey> tableStruct = db.GetTableKey("PHRPA0125").ToList();
                                     List<TableStructure> fieldStruct = insertTable.FieldStructure = db.GetTableStructure("PHRPA0125").ToList();
 
-                                    SoldeVex.PriveBex.Data.Element.InsertData.SetDataEntityTimeConstraint(
+                                    InsertData.SetDataEntityTimeConstraint(
                                         db, insertTable, "PHRPA0125", startDatePropKey, endDatePropKey, tableStruct,
                                         fieldStruct, saveData, ActionSave.Submit, User, Token, false, false, ref custommessage
                                     );
@@ -108,8 +108,8 @@ namespace SoldeVex.PriveBex.Implementation.TM.Validation
 
                             }
 
-                            DateTime givesdate = SoldeVex.PriveBex.Core.Util.DateConverter.Instance.DateStrDB8ToDatetime(curDate).AddDays(1);
-                            curDate = SoldeVex.PriveBex.Core.Util.DateConverter.Instance.DatetimeToDateStrDB8(givesdate);
+                            DateTime nextDate = DateConverter.Instance.DateStrDB8ToDatetime(curDate).AddDays(1);
+                            curDate = DateConverter.Instance.DatetimeToDateStrDB8(nextDate);
                         }
                     }
                     catch (Exception e)

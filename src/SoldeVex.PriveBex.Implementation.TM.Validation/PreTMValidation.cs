@@ -67,11 +67,11 @@ namespace SoldeVex.PriveBex.Implementation.TM.Validation
                    solreraDBConfig.User,
                    solreraDBConfig.Password);
 
-            string tipeDatabase = solreraDBConfig.DatabaseType.ToString();
+            string databaseType = solreraDBConfig.DatabaseType.ToString();
             decimal count = 0;
             string qryWithNolock = " WITH (nolock)";
 
-            if (tipeDatabase != DatabaseType.SQLServer.ToString())
+            if (databaseType != DatabaseType.SQLServer.ToString())
             {
                 qryWithNolock = "";
             }
@@ -665,7 +665,7 @@ namespace SoldeVex.PriveBex.Implementation.TM.Validation
                     return pMsg;
                 }
 
-                Dictionary<string, object> PHRPA0016Data = tblTimeLimit.FirstOrDefault();
+                Dictionary<string, object> timeLimit = tblTimeLimit.FirstOrDefault();
 
                 tlWhere.Clear();
                 IEnumerable<Dictionary<string, object>> tmDayType = db.GetData("PHRTMDAYTYP", tlWhere);
@@ -707,34 +707,34 @@ namespace SoldeVex.PriveBex.Implementation.TM.Validation
                     }
                 }
 
-                Dictionary<string, object> dayTYpe = new Dictionary<string, object>();
+                Dictionary<string, object> dayType = new Dictionary<string, object>();
 
                 if (tmWSC1 != null)
                 {
-                    dayTYpe = tmDayType.Where(a => a["DayType"].ToString() == tmWSC1["DayType"].ToString() && a["Flag"].ToString() == "WORK")
+                    dayType = tmDayType.Where(a => a["DayType"].ToString() == tmWSC1["DayType"].ToString() && a["Flag"].ToString() == "WORK")
                                                                     .ToList()
                                                                     .FirstOrDefault();
                 }
                 else
                 {
-                    dayTYpe = tmDayType.Where(a => a["DayType"].ToString() == tmWSC2["DayType"].ToString() && a["Flag"].ToString() == "WORK")
+                    dayType = tmDayType.Where(a => a["DayType"].ToString() == tmWSC2["DayType"].ToString() && a["Flag"].ToString() == "WORK")
                                                                     .ToList()
                                                                     .FirstOrDefault();
                 }
 
-                if (dayTYpe != null) dataEntity["DayType"] = dayTYpe["DayType"].ToString();
+                if (dayType != null) dataEntity["DayType"] = dayType["DayType"].ToString();
 
-                string WorkStart = PHRPA0016Data["StartTime"].ToString();
-                string WorkEnd = PHRPA0016Data["EndTime"].ToString();
+                string LimitStart = timeLimit["StartTime"].ToString();
+                string LimitEnd = timeLimit["EndTime"].ToString();
                 string Key_Time_Start = dataEntity["StartTime"].ToString();
                 string Key_Time_End = dataEntity["EndTime"].ToString();
-                string Key_Time_Start2 = dayTYpe != null ? dayTYpe["StartTime"].ToString() : Key_Time_End;
-                string Key_Time_End2 = dayTYpe != null ? dayTYpe["EndTime"].ToString() : Key_Time_Start;
+                string DayWorkStart = dayType != null ? dayType["StartTime"].ToString() : Key_Time_End;
+                string DayWorkEnd = dayType != null ? dayType["EndTime"].ToString() : Key_Time_Start;
                 string OvertimeType = dataEntity["OvertimeType"].ToString();
                 if (OvertimeType == "B")
                 {
-                    DateTime TimeStart = DateConverter.Instance.DateStrDB14ToDatetime(keyDateStart + WorkStart + "00");
-                    DateTime TimeStart2 = DateConverter.Instance.DateStrDB14ToDatetime(keyDateStart + Key_Time_Start2 + "00");
+                    DateTime TimeStart = DateConverter.Instance.DateStrDB14ToDatetime(keyDateStart + LimitStart + "00");
+                    DateTime TimeStart2 = DateConverter.Instance.DateStrDB14ToDatetime(keyDateStart + DayWorkStart + "00");
                     DateTime TimeStart3 = DateConverter.Instance.DateStrDB14ToDatetime(keyDateStart + Key_Time_Start + "00");
                     DateTime TimeEnd = DateConverter.Instance.DateStrDB14ToDatetime(keyDateStart + Key_Time_End + "00");
 
@@ -754,8 +754,8 @@ namespace SoldeVex.PriveBex.Implementation.TM.Validation
                 else if (OvertimeType == "A")
                 {
 
-                    DateTime TimeStart = DateConverter.Instance.DateStrDB14ToDatetime(keyDateStart + WorkEnd + "00");
-                    DateTime TimeEnd = DateConverter.Instance.DateStrDB14ToDatetime(keyDateStart + Key_Time_End2 + "00");
+                    DateTime TimeStart = DateConverter.Instance.DateStrDB14ToDatetime(keyDateStart + LimitEnd + "00");
+                    DateTime TimeEnd = DateConverter.Instance.DateStrDB14ToDatetime(keyDateStart + DayWorkEnd + "00");
                     DateTime TimeStart2 = DateConverter.Instance.DateStrDB14ToDatetime(keyDateStart + Key_Time_Start + "00");
                     DateTime TimeEnd2 = DateConverter.Instance.DateStrDB14ToDatetime(keyDateStart + Key_Time_End + "00");
 
@@ -817,21 +817,21 @@ namespace SoldeVex.PriveBex.Implementation.TM.Validation
 
             List<WhereClause> onWhere;
 
-            foreach (string __dataCollision in dateRange)
+            foreach (string dateCollisionCheck in dateRange)
             {
                 onWhere = new List<WhereClause>();
                 onWhere.Add(new WhereClause { FieldName = "EmployeeID", Operator = WhereClauseOperator.Equal, TargetValue = emp_id });
-                onWhere.Add(new WhereClause { FieldName = "StartDate", Operator = WhereClauseOperator.LessThanOrEqual, TargetValue = __dataCollision });
-                onWhere.Add(new WhereClause { FieldName = "EndDate", Operator = WhereClauseOperator.GreaterThanOrEqual, TargetValue = __dataCollision });
+                onWhere.Add(new WhereClause { FieldName = "StartDate", Operator = WhereClauseOperator.LessThanOrEqual, TargetValue = dateCollisionCheck });
+                onWhere.Add(new WhereClause { FieldName = "EndDate", Operator = WhereClauseOperator.GreaterThanOrEqual, TargetValue = dateCollisionCheck });
                 onWhere.Add(new WhereClause { FieldName = "DurationType", Operator = WhereClauseOperator.Equal, TargetValue = "F" });
 
-                IEnumerable<Dictionary<string, object>> hTypeAbsence = db.GetData("PHRPA0018", onWhere);
+                IEnumerable<Dictionary<string, object>> fullDayAbsences = db.GetData("PHRPA0018", onWhere);
 
                 string dateDescription = string.Empty;
 
-                DateTime dateNotationTemp = DateConverter.Instance.DateStrDB8ToDatetime(__dataCollision);
+                DateTime dateNotationTemp = DateConverter.Instance.DateStrDB8ToDatetime(dateCollisionCheck);
 
-                if (hTypeAbsence.Count() > 0)
+                if (fullDayAbsences.Count() > 0)
                 {
                     dateDescription = " on " + dateNotationTemp.ToString("dd MMMM yyyy");
                     pMsg = GetMessage.GetMessageWithParam("TM0010", User.LangId, dateDescription);
@@ -922,7 +922,7 @@ namespace SoldeVex.PriveBex.Implementation.TM.Validation
 
             decimal counter = new decimal(0);
             List<Dictionary<string, object>> TMWSC02 = new List<Dictionary<string, object>>();
-            List<Dictionary<string, object>> absencesTypeYangLolosPartTimeTimelimitSekarang = new List<Dictionary<string, object>>();
+            List<Dictionary<string, object>> deductibleQuotas = new List<Dictionary<string, object>>();
 
             SolreraMessage pMsg = new SolreraMessage();
             pMsg.type = MessageType.Success;
@@ -945,9 +945,9 @@ namespace SoldeVex.PriveBex.Implementation.TM.Validation
                         decimal dateEndDeduction = new decimal(0);
                         decimal dateCurrentDeduction = new decimal(0);
                         decimal dateRemain = new decimal(0);
-                        string dayTipe = "no"; //day kind: 'W' work, "O" off, "N" not found
+                        string dayKind = "no"; //day kind: 'W' work, "O" off, "N" not found
                         bool bIn = false;
-                        string workDayTipe = string.Empty;
+                        string workDayKind = string.Empty;
 
 
 
@@ -1009,30 +1009,30 @@ namespace SoldeVex.PriveBex.Implementation.TM.Validation
                             onWhere.Add(new WhereClause { FieldName = "EmployeeID", Operator = WhereClauseOperator.Equal, TargetValue = keyEmployeeId });
                             onWhere.Add(new WhereClause { FieldName = "StartDeduction", Operator = WhereClauseOperator.LessThanOrEqual, TargetValue = dateCollisionCheck });
                             onWhere.Add(new WhereClause { FieldName = "EndDeduction", Operator = WhereClauseOperator.GreaterThanOrEqual, TargetValue = dateCollisionCheck });
-                            IEnumerable<Dictionary<string, object>> MAAT02 = db.GetData("PHRPA0017", onWhere);
+                            IEnumerable<Dictionary<string, object>> quotasOnDate = db.GetData("PHRPA0017", onWhere);
 
                             if (lw_QuotaDeduction == "N")
                             {
-                                foreach (Dictionary<string, object> v in MAAT02)
+                                foreach (Dictionary<string, object> v in quotasOnDate)
                                 {
-                                    if (absencesTypeYangLolosPartTimeTimelimitSekarang.Where(a => a["StartDate"].ToString() == v["StartDate"].ToString()).Count() == 0)
+                                    if (deductibleQuotas.Where(a => a["StartDate"].ToString() == v["StartDate"].ToString()).Count() == 0)
                                     {
-                                        absencesTypeYangLolosPartTimeTimelimitSekarang.Add(v);
+                                        deductibleQuotas.Add(v);
                                     }
                                 }
                             }
                             else {
-                                if (MAAT02.Count() == 0)
+                                if (quotasOnDate.Count() == 0)
                                 {
                                     pMsg = GetMessage.Get("TM0006", User.LangId);
                                     parameters["response"] = pMsg;
                                     return;
                                 }
-                                foreach (Dictionary<string, object> v in MAAT02)
+                                foreach (Dictionary<string, object> v in quotasOnDate)
                                 {
-                                    if (absencesTypeYangLolosPartTimeTimelimitSekarang.Where(a => a["StartDate"].ToString() == v["StartDate"].ToString()).Count() == 0)
+                                    if (deductibleQuotas.Where(a => a["StartDate"].ToString() == v["StartDate"].ToString()).Count() == 0)
                                     {
-                                        absencesTypeYangLolosPartTimeTimelimitSekarang.Add(v);
+                                        deductibleQuotas.Add(v);
                                     }
                                 }
                             }
@@ -1046,7 +1046,7 @@ namespace SoldeVex.PriveBex.Implementation.TM.Validation
                             onWhere.Add(new WhereClause { FieldName = "EmployeeID", Operator = WhereClauseOperator.Equal, TargetValue = keyEmployeeId });
                             onWhere.Add(new WhereClause { FieldName = "StartDate", Operator = WhereClauseOperator.Equal, TargetValue = dateCollisionCheck });
                             onWhere.Add(new WhereClause { FieldName = "EndDate", Operator = WhereClauseOperator.Equal, TargetValue = dateCollisionCheck });
-                            CekWS(db, onWhere, ref errorCode, ref dayTipe);
+                            CekWS(db, onWhere, ref errorCode, ref dayKind);
 
                             if (!string.IsNullOrEmpty(errorCode))
                             {
@@ -1057,31 +1057,31 @@ namespace SoldeVex.PriveBex.Implementation.TM.Validation
                         }
 
                         int counterDays = 0;
-                        List<Dictionary<string, object>> quotes = new List<Dictionary<string, object>>();
-                        List<Dictionary<string, object>> quotesOrderByLast = new List<Dictionary<string, object>>();
-                        quotes.AddRange(absencesTypeYangLolosPartTimeTimelimitSekarang);
+                        List<Dictionary<string, object>> quotas = new List<Dictionary<string, object>>();
+                        List<Dictionary<string, object>> orderedQuotas = new List<Dictionary<string, object>>();
+                        quotas.AddRange(deductibleQuotas);
 
 
                         //Descending
                         if (action == ActionSave.Delete)
                         {
-                            quotesOrderByLast.Clear();
-                            IOrderedEnumerable<Dictionary<string, object>> orderedList = absencesTypeYangLolosPartTimeTimelimitSekarang.OrderByDescending(z => z["StartDeduction"].ToString());
-                            quotesOrderByLast.AddRange(orderedList);
+                            orderedQuotas.Clear();
+                            IOrderedEnumerable<Dictionary<string, object>> orderedList = deductibleQuotas.OrderByDescending(z => z["StartDeduction"].ToString());
+                            orderedQuotas.AddRange(orderedList);
                         }
                         //Ascending
                         else
                         {
-                            quotesOrderByLast.Clear();
-                            quotesOrderByLast.AddRange(absencesTypeYangLolosPartTimeTimelimitSekarang);
+                            orderedQuotas.Clear();
+                            orderedQuotas.AddRange(deductibleQuotas);
                         }
 
-                        foreach (Dictionary<string, object> __TMWSC02 in quotesOrderByLast)
+                        foreach (Dictionary<string, object> __TMWSC02 in orderedQuotas)
                         {
 
-                            quotes.Remove(__TMWSC02);
-                            decimal OriginalQuota2 = new decimal(0);
-                            decimal.TryParse(__TMWSC02["OriginalQuota"].ToString(), out OriginalQuota2);
+                            quotas.Remove(__TMWSC02);
+                            decimal OriginalQuota = new decimal(0);
+                            decimal.TryParse(__TMWSC02["OriginalQuota"].ToString(), out OriginalQuota);
 
                             if (string.IsNullOrEmpty(pMsg.text))
                             {
@@ -1115,12 +1115,12 @@ namespace SoldeVex.PriveBex.Implementation.TM.Validation
                                                 onWhere.Add(new WhereClause { FieldName = "EmployeeID", Operator = WhereClauseOperator.Equal, TargetValue = keyEmployeeId });
                                                 onWhere.Add(new WhereClause { FieldName = "StartDate", Operator = WhereClauseOperator.Equal, TargetValue = dateCollisionCheck });
                                                 onWhere.Add(new WhereClause { FieldName = "EndDate", Operator = WhereClauseOperator.Equal, TargetValue = dateCollisionCheck });
-                                                CekWS(db, onWhere, ref errorCode, ref workDayTipe);
+                                                CekWS(db, onWhere, ref errorCode, ref workDayKind);
                                                 if (string.IsNullOrEmpty(errorCode))
                                                 {
                                                     if (action == ActionSave.New)
                                                     {
-                                                        if (workDayTipe == "W")
+                                                        if (workDayKind == "W")
                                                         {
                                                             if (dateRemain > 0)
                                                             {
@@ -1134,16 +1134,16 @@ namespace SoldeVex.PriveBex.Implementation.TM.Validation
                                                             else
                                                             {
                                                                 bool IsOriginalQuotaExpired = false;
-                                                                int iTDeduction = 0;
-                                                                int iFDeduction = 0;
+                                                                int iStartDeduction = 0;
+                                                                int iEndDeduction = 0;
                                                                 int iDate = 0;
 
                                                                 int.TryParse(dateCollisionCheck, out iDate);
-                                                                foreach (Dictionary<string, object> userData1 in quotes)
+                                                                foreach (Dictionary<string, object> otherQuota in quotas)
                                                                 {
-                                                                    int.TryParse(userData1["StartDeduction"].ToString(), out iTDeduction);
-                                                                    int.TryParse(userData1["EndDeduction"].ToString(), out iFDeduction);
-                                                                    if (iTDeduction <= iDate && iFDeduction >= iDate)
+                                                                    int.TryParse(otherQuota["StartDeduction"].ToString(), out iStartDeduction);
+                                                                    int.TryParse(otherQuota["EndDeduction"].ToString(), out iEndDeduction);
+                                                                    if (iStartDeduction <= iDate && iEndDeduction >= iDate)
                                                                     {
                                                                         IsOriginalQuotaExpired = true;
                                                                         break;
@@ -1169,10 +1169,10 @@ namespace SoldeVex.PriveBex.Implementation.TM.Validation
                                                     }
                                                     else
                                                     {
-                                                        if (workDayTipe == "W")
+                                                        if (workDayKind == "W")
                                                         {
                                                             counter++;
-                                                            if (dateRemain < OriginalQuota2)
+                                                            if (dateRemain < OriginalQuota)
                                                             {
                                                                 if (dataEntity["DurationType"].ToString() == "H"){dateRemain = dateRemain + Convert.ToDecimal(.5) + counter;}
                                                                 else { dateRemain = (dateRemain + 1) + counter; }
@@ -1267,16 +1267,16 @@ namespace SoldeVex.PriveBex.Implementation.TM.Validation
             CekAbsenceQuotaMain(ref parameters, false, ref QuotaTaken);
         }
 
-        public virtual void CekWS(IDatabase db, List<WhereClause> onWhere, ref string msg, ref string dayTipe)
+        public virtual void CekWS(IDatabase db, List<WhereClause> onWhere, ref string msg, ref string dayKind)
         {
-            string yTmpDaytype = string.Empty;
+            string dayType = string.Empty;
 
             IEnumerable<Dictionary<string, object>> tmWSC = db.GetData("PHRPA0125", onWhere);
 
             if (tmWSC.Count() > 0)
             {
                 msg = string.Empty;
-                yTmpDaytype = tmWSC.FirstOrDefault()["DayType"].ToString();
+                dayType = tmWSC.FirstOrDefault()["DayType"].ToString();
             }
             else
             {
@@ -1289,12 +1289,12 @@ namespace SoldeVex.PriveBex.Implementation.TM.Validation
                 onWhere.Add(new WhereClause { FieldName = "StartDate", Operator = WhereClauseOperator.LessThanOrEqual, TargetValue = start });
                 onWhere.Add(new WhereClause { FieldName = "EndDate", Operator = WhereClauseOperator.GreaterThanOrEqual, TargetValue = start });
 
-                IEnumerable<Dictionary<string, object>> emp2 = db.GetData("PHRPA0025", onWhere);
+                IEnumerable<Dictionary<string, object>> employeeSchedules = db.GetData("PHRPA0025", onWhere);
 
-                if (emp2.Count() > 0)
+                if (employeeSchedules.Count() > 0)
                 {
                     msg = string.Empty;
-                    string WorkScheduleType = emp2.FirstOrDefault()["WorkScheduleType"].ToString();
+                    string WorkScheduleType = employeeSchedules.FirstOrDefault()["WorkScheduleType"].ToString();
 
                     onWhere.Clear();
                     onWhere.Add(new WhereClause { FieldName = "WorkScheduleType", Operator = WhereClauseOperator.Equal, TargetValue = WorkScheduleType });
@@ -1304,7 +1304,7 @@ namespace SoldeVex.PriveBex.Implementation.TM.Validation
 
                     if (defaultTMWSC.Count() > 0)
                     {
-                        yTmpDaytype = defaultTMWSC.FirstOrDefault()["DayType"].ToString();
+                        dayType = defaultTMWSC.FirstOrDefault()["DayType"].ToString();
                     }
                     else
                     {
@@ -1317,27 +1317,27 @@ namespace SoldeVex.PriveBex.Implementation.TM.Validation
                 }
             }
 
-            if (string.IsNullOrEmpty(msg) && dayTipe != "no")
+            if (string.IsNullOrEmpty(msg) && dayKind != "no")
             {
 
                 onWhere.Clear();
-                onWhere.Add(new WhereClause { FieldName = "DayType", Operator = WhereClauseOperator.Equal, TargetValue = yTmpDaytype });
-                IEnumerable<Dictionary<string, object>> zFlag = db.GetData("PHRTMDAYTYP", onWhere);
+                onWhere.Add(new WhereClause { FieldName = "DayType", Operator = WhereClauseOperator.Equal, TargetValue = dayType });
+                IEnumerable<Dictionary<string, object>> dayTypeFlags = db.GetData("PHRTMDAYTYP", onWhere);
 
-                if (zFlag.Count() > 0)
+                if (dayTypeFlags.Count() > 0)
                 {
-                    if (zFlag.FirstOrDefault()["Flag"].ToString() == "WORK")
+                    if (dayTypeFlags.FirstOrDefault()["Flag"].ToString() == "WORK")
                     {
-                        dayTipe = "W";
+                        dayKind = "W";
                     }
                     else
                     {
-                        dayTipe = "O";
+                        dayKind = "O";
                     }
                 }
                 else
                 {
-                    dayTipe = "N";
+                    dayKind = "N";
                 }
             }
         }
