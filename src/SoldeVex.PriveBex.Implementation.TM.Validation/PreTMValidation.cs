@@ -38,7 +38,7 @@ namespace SoldeVex.PriveBex.Implementation.TM.Validation
                 onWhere.Add(new WhereClause { FieldName = "TableName", Operator = WhereClauseOperator.Equal, TargetValue = tableName });
                 onWhere.Add(new WhereClause { FieldName = "AppCat", Operator = WhereClauseOperator.Equal, TargetValue = "TM" });
 
-                bool bTMIntegration = db.GetData("PCMEPMDCON", onWhere).FirstOrDefault() == null ? false : true;
+                bool bTMIntegration = db.GetData("PCMEPMDCON", onWhere).FirstOrDefault() != null;
                 if (bTMIntegration)
                 {
                     pMsg = ValidateInputWithTimeManagementPolicy(db, integrate, tableName, action, keyEntity, dataEntity, User);
@@ -131,7 +131,7 @@ namespace SoldeVex.PriveBex.Implementation.TM.Validation
                 _Items = dbAccess.ExecuteToDictionary(inputDbParams, ref outputDbParams, selectQuery, ref routineName);
 
             }
-            catch (Exception ej)
+            catch (Exception)
             {
             }
 
@@ -151,15 +151,10 @@ namespace SoldeVex.PriveBex.Implementation.TM.Validation
                 db = DatabaseFactory.Create();
             }
 
-            string aSystemDate = DateConverter.Instance.DatetimeToDateStrDB8(DateTime.Today);
 
             string keyEmployeeId = keyEntity["EmployeeID"].ToString();
             string keyDateStart = string.IsNullOrWhiteSpace(keyEntity["StartDate"].ToString()) ? dataEntity["StartDate"].ToString() : keyEntity["StartDate"].ToString();
             string keyDateEnd = string.IsNullOrWhiteSpace(keyEntity["EndDate"].ToString()) ? dataEntity["EndDate"].ToString() : keyEntity["EndDate"].ToString();
-            string collisionDelimiter = string.Empty;
-            string newCollision = string.Empty;
-            string collisionStart = string.Empty;
-            string collisionEnd = string.Empty;
 
             onWhere.Add(new WhereClause { FieldName = "TimeEvent", Operator = WhereClauseOperator.Equal, TargetValue = tableName });
             onWhere.Add(new WhereClause { FieldName = "isActive", Operator = WhereClauseOperator.Equal, TargetValue = "1" });
@@ -282,7 +277,6 @@ namespace SoldeVex.PriveBex.Implementation.TM.Validation
                                 }
                                 else
                                 {
-                                    double diffInDays = (dateEnd - dateStart).TotalDays;
 
                                     onWhere.Clear();
                                     onWhere.Add(new WhereClause { FieldName = "EmployeeID", Operator = WhereClauseOperator.Equal, TargetValue = keyEmployeeId });
@@ -297,7 +291,7 @@ namespace SoldeVex.PriveBex.Implementation.TM.Validation
                                     if (_TMWSC04.Count() > 0)
                                     {
                                         int counter = 0;
-                                        foreach (var wsc04 in _TMWSC04 as IEnumerable<Dictionary<string, object>>)
+                                        foreach (var wsc04 in _TMWSC04)
                                         {
                                             string checkFlag = tmDayType.Where(a => a["DayType"].ToString() == wsc04["DayType"].ToString())
                                                 .Select(a => a["Flag"].ToString())
@@ -712,13 +706,11 @@ namespace SoldeVex.PriveBex.Implementation.TM.Validation
                 if (tmWSC1 != null)
                 {
                     dayType = tmDayType.Where(a => a["DayType"].ToString() == tmWSC1["DayType"].ToString() && a["Flag"].ToString() == "WORK")
-                                                                    .ToList()
                                                                     .FirstOrDefault();
                 }
                 else
                 {
                     dayType = tmDayType.Where(a => a["DayType"].ToString() == tmWSC2["DayType"].ToString() && a["Flag"].ToString() == "WORK")
-                                                                    .ToList()
                                                                     .FirstOrDefault();
                 }
 
@@ -1004,7 +996,7 @@ namespace SoldeVex.PriveBex.Implementation.TM.Validation
 
                         foreach (string dateCollisionCheck in dateRange)
                         {
-                            #region NowIsTheTime PHRPA0017
+                            #region PHRPA0017 quotas deductible on each day
                             onWhere.Clear();
                             onWhere.Add(new WhereClause { FieldName = "EmployeeID", Operator = WhereClauseOperator.Equal, TargetValue = keyEmployeeId });
                             onWhere.Add(new WhereClause { FieldName = "StartDeduction", Operator = WhereClauseOperator.LessThanOrEqual, TargetValue = dateCollisionCheck });
@@ -1056,7 +1048,6 @@ namespace SoldeVex.PriveBex.Implementation.TM.Validation
                             }
                         }
 
-                        int counterDays = 0;
                         List<Dictionary<string, object>> quotas = new List<Dictionary<string, object>>();
                         List<Dictionary<string, object>> orderedQuotas = new List<Dictionary<string, object>>();
                         quotas.AddRange(deductibleQuotas);
