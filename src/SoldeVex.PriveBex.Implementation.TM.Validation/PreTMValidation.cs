@@ -254,15 +254,15 @@ namespace SoldeVex.PriveBex.Implementation.TM.Validation
                         onWhere.Add(new WhereClause { FieldName = "AbsenceType", Operator = WhereClauseOperator.Equal, TargetValue = keyAbsenceType });
                         onWhere.Add(new WhereClause { FieldName = "StartDate", Operator = WhereClauseOperator.LessThanOrEqual, TargetValue = keyDateStart });
                         onWhere.Add(new WhereClause { FieldName = "EndDate", Operator = WhereClauseOperator.GreaterThanOrEqual, TargetValue = keyDateStart });
-                        Dictionary<string, object> _Items = db.GetData("PHRTMABSTYP", onWhere).FirstOrDefault();
-                        if (_Items == null || _Items.Count() == 0)
+                        Dictionary<string, object> absenceTypeData = db.GetData("PHRTMABSTYP", onWhere).FirstOrDefault();
+                        if (absenceTypeData == null || absenceTypeData.Count() == 0)
                         {
                             pMsg = GetMessage.Get("TM0002", User.LangId);
                             parameters["response"] = pMsg;
                         }
                         else
                         {
-                            string lw_QuotaDeduction = _Items["QuotaDeduction"].ToString();
+                            string lw_QuotaDeduction = absenceTypeData["QuotaDeduction"].ToString();
                             if (string.IsNullOrWhiteSpace(lw_QuotaDeduction))
                             {
                                 pMsg = GetMessage.Get("TM0003", User.LangId);
@@ -270,7 +270,7 @@ namespace SoldeVex.PriveBex.Implementation.TM.Validation
                             }
                             else if (lw_QuotaDeduction == "N")
                             {
-                                string LeaveQuota = _Items["LeaveQuota"].ToString();
+                                string LeaveQuota = absenceTypeData["LeaveQuota"].ToString();
                                 if (string.IsNullOrWhiteSpace(LeaveQuota))
                                 {
                                     parameters["response"] = pMsg;
@@ -310,7 +310,7 @@ namespace SoldeVex.PriveBex.Implementation.TM.Validation
                             }
                             else if (lw_QuotaDeduction == "Y")
                             {
-                                string lw_AbsenceQuotaType = _Items["AbsenceQuotaType"].ToString();
+                                string lw_AbsenceQuotaType = absenceTypeData["AbsenceQuotaType"].ToString();
                                 if (string.IsNullOrWhiteSpace(lw_AbsenceQuotaType))
                                 {
                                     pMsg = GetMessage.Get("TM0005", User.LangId);
@@ -961,16 +961,16 @@ namespace SoldeVex.PriveBex.Implementation.TM.Validation
                         onWhere.Add(new WhereClause { FieldName = "AbsenceType", Operator = WhereClauseOperator.Equal, TargetValue = keyAbsenceType });
                         onWhere.Add(new WhereClause { FieldName = "StartDate", Operator = WhereClauseOperator.LessThanOrEqual, TargetValue = keyDateStart });
                         onWhere.Add(new WhereClause { FieldName = "EndDate", Operator = WhereClauseOperator.GreaterThanOrEqual, TargetValue = keyDateStart });
-                        Dictionary<string, object> _Items = db.GetData("PHRTMABSTYP", onWhere).FirstOrDefault();
+                        Dictionary<string, object> absenceTypeData = db.GetData("PHRTMABSTYP", onWhere).FirstOrDefault();
 
-                        if (_Items == null || _Items.Count() == 0)
+                        if (absenceTypeData == null || absenceTypeData.Count() == 0)
                         {
                             pMsg = GetMessage.Get("TM0002", User.LangId);
                             parameters["response"] = pMsg;
                             return;
                         }
 
-                        string lw_QuotaDeduction = _Items["QuotaDeduction"].ToString();
+                        string lw_QuotaDeduction = absenceTypeData["QuotaDeduction"].ToString();
                         if (string.IsNullOrWhiteSpace(lw_QuotaDeduction))
                         {
                             pMsg = GetMessage.Get("TM0003", User.LangId);
